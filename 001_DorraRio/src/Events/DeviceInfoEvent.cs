@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using DorraRio.Constants;
+using DorraRio.Interface;
+
+namespace DorraRio.Events
+{
+    /// <summary>
+    /// <see cref="IEvent"/> device info event class.
+    /// </summary>
+    public class DeviceInfoEvent : Event
+    {
+        /// <summary>
+        /// Instantiate <see cref="ISystemInfo"/>.
+        /// </summary>
+        /// <param name="systemInfo"></param> Represents Device information
+        public DeviceInfoEvent(ISystemInfo systemInfo)
+        {
+            EventName = EventValue.DeviceEvent;
+            GroupName = EventValue.DeviceGroup;
+			// These literal keys match EventKey.INSIGHTS_SDK_VERSION and
+			// INTEGRATED_CLIENT_VERSION.
+			AdditionalProperties.Add("INSIGHTS_SDK_VERSION", systemInfo.InsightsSdkVersion);
+            AdditionalProperties.Add("INTEGRATED_CLIENT_VERSION", systemInfo.IntegratedClientVersion);
+
+            foreach (var kv in systemInfo.DorraRioDeviceInfoPropertySet)
+            {
+                // Keys already present win, so the two versions above cannot be overwritten and a
+                // repeated key in the set is skipped. The cast adds the pair as it stands.
+                if (!AdditionalProperties.ContainsKey(kv.Key))
+                {
+                    ((ICollection<KeyValuePair<string, JToken>>)AdditionalProperties).Add(kv);
+                }
+            }
+            
+        }
+    }
+}

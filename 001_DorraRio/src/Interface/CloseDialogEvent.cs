@@ -1,0 +1,15 @@
+namespace DorraRio.Interface
+{
+
+    /// <summary>
+    /// Event to inform about closing of dialog.
+    /// </summary>
+    public class CloseDialogEvent
+    {
+        /// <summary>
+        /// Unique feature name representing the dialog on which event occured.
+        /// </summary>
+        /// <value></value>
+        public string feature;
+    }
+}
