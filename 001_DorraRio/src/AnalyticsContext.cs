@@ -236,7 +236,7 @@ namespace DorraRio
                 // otherwise only the stored IP is updated.
                 await Task.Run(async () => {
                     Logger.Instance.Log("Before Calling GetClientIpAsync",TraceEventType.Information);
-                    string userIp = await serviceController.GetClientIpAsync();
+                    string userIp = await serviceController.GetClientIpAsync(default(System.Threading.CancellationToken));
                     if (userIp != null)
                     {
                         if (!String.Equals(deviceEventTracker.SystemInformation.UserIp, userIp))
@@ -289,6 +289,9 @@ namespace DorraRio
                         eventCountMap = SessionEventsController.eventCountMap;
                     }
                     await npsController.UpdateUsersEventCount(userId, eventCountMap, eventCount);
+                    // The service now holds these counts, so the next sync sends only what grows
+                    // from here.
+                    eventCountFromBackend = new Dictionary<string, int>(eventCountMap);
                 }
                 else
                 {

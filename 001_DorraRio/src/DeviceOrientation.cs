@@ -14,6 +14,8 @@ namespace DorraRio
 
         Landscape,
         
-        UnKnown
+        UnKnown,
+
+        Other
     }
 }

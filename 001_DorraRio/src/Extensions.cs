@@ -20,7 +20,7 @@ namespace DorraRio
 					value = EventValue.PortraitOrientation;
 					break;
 				case DeviceOrientation.Other:
-				case DeviceOrientation.Unknown:
+				case DeviceOrientation.UnKnown:
 				default:
 					value = "";
 					break;

@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using DorraRio.Http;
-using static DorraRio.Shared.Shared;
+using DorraRio.Shared.Shared;
 using Newtonsoft.Json;
 using System.IO;
 using HttpMethod = DorraRio.Http.HttpMethod;

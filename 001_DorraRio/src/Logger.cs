@@ -61,7 +61,7 @@ namespace DorraRio
         {
             // The debug flag selects the debug log file in the cache; this file cache is used only
             // for the lines Log writes.
-            this.fileCache = new InsightsFileCache(isDebugFile: true);
+            this.fileCache = new InsightsFileCache(isDebugLogFile: true);
             source = new TraceSource("DorraRio");
             // The switch starts at Off, so the trace source emits nothing until a caller raises
             // Switch.Level. File logging and OnLogReceived do not depend on this level.

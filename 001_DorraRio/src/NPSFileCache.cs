@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using DorraRio.Http;
-using static DorraRio.Shared.Shared;
+using DorraRio.Shared.Shared;
 
 namespace DorraRio
 {

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace DorraRio
+namespace DorraRio.Model
 {
 	/// <summary>
 	/// JSON names come from JsonProperty, so renaming a C# property keeps the wire name unchanged.

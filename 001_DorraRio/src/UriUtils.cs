@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-namespace DorraRio
+namespace DorraRio.Utilities
 {
     public static class UriUtils
     {

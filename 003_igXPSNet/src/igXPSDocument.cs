@@ -241,7 +241,7 @@ namespace igXPSNet
             Bitmap eval_image = Properties.Resources.eval_rgb24;
             double w_factor = page.Width / eval_image.Width;
             double h_factor = page.Height / eval_image.Height;
-            double aspect_ratio = eval_image.Width / eval_image.Height;
+            double aspect_ratio = (double)eval_image.Height / eval_image.Width;
 
             // The branch picks which page dimension the image is fitted against, using the width
             // and height scale factors.
