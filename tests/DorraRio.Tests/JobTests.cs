@@ -37,6 +37,20 @@ namespace DorraRio.Tests
         }
 
         [Fact]
+        public void AutoSyncTimerUploadsTheLogUntilDisposed()
+        {
+            using (var context = StartContext("u-timer", syncSeconds: 1))
+            {
+                var sessionId = context.SessionId;
+                WaitFor(InsightsService.UploadedLines, uploaded => uploaded.Any(line => (string)line["sessionId"] == sessionId));
+            }
+
+            StartContext("u-disposed", syncSeconds: 1).Dispose();
+            Thread.Sleep(2500);
+            Assert.Equal(4, ReadLines(LogFile).Count);
+        }
+
+        [Fact]
         public async Task CustomEventsCarryTimeSessionAndGlobalAttributes()
         {
             using var context = StartContext("u-events");

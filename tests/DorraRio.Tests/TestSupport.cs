@@ -27,9 +27,9 @@ namespace DorraRio.Tests
 
         protected string UploadFolder => Path.Combine(AnalyticsFolder, "UPLOAD");
 
-        protected static DorraRioContext StartContext(string userId, bool session = true, bool ip = false, bool nps = false)
+        protected static DorraRioContext StartContext(string userId, bool session = true, bool ip = false, bool nps = false, int syncSeconds = 3600)
         {
-            var options = new AutoTrackingOptions { ShouldTrackSession = session, ShouldTrackIp = ip, ShouldTrackNPS = nps, autoSyncInterval = 3600 };
+            var options = new AutoTrackingOptions { ShouldTrackSession = session, ShouldTrackIp = ip, ShouldTrackNPS = nps, autoSyncInterval = syncSeconds };
             return new DorraRioContext(new DorraRioHttpClient(InsightsService.ApiKey, InsightsService.AppName), options, userId);
         }
 
