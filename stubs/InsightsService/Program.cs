@@ -71,9 +71,10 @@ app.MapGet("/configuration/nps", NpsConfiguration);
 
 // One entry for each event held for the user and for each event a rule names. The SDK reports no
 // survey display to the service, so every event reads as never surveyed.
+ConcurrentDictionary<string, EventRecord> EventsOf(string uid) => counts.GetOrAdd(uid, _ => new ConcurrentDictionary<string, EventRecord>());
 IResult EventDetails(string uid)
 {
-    var events = counts.GetOrAdd(uid, _ => new ConcurrentDictionary<string, EventRecord>());
+    var events = EventsOf(uid);
     var details = new JsonArray();
     foreach (var name in events.Keys.Union(ReadRules().Select(rule => (string)rule["eventName"])))
     {
@@ -91,8 +92,7 @@ app.MapGet("/event-details", (string uid) => EventDetails(uid));
 // The SDK sends the growth since it last read, so the count is added to the stored one.
 app.MapPut("/event-details", (string uid, EventCount eventCount) =>
 {
-    var events = counts.GetOrAdd(uid, _ => new ConcurrentDictionary<string, EventRecord>());
-    events.AddOrUpdate(eventCount.eventName,
+    EventsOf(uid).AddOrUpdate(eventCount.eventName,
         _ => new EventRecord(eventCount.count, eventCount.lastEventOccurrence),
         (_, stored) => new EventRecord(stored.Count + eventCount.count, eventCount.lastEventOccurrence));
     return EventDetails(uid);

@@ -222,8 +222,7 @@ namespace DorraRio.Tests
         [Fact]
         public async Task ClientCredentialsUploadAndWrongSecretKeepsTheLog()
         {
-            var options = new AutoTrackingOptions { ShouldTrackSession = true, autoSyncInterval = 3600 };
-            using (var context = new DorraRioContext(new DorraRioHttpClientV1(InsightsService.ClientId, InsightsService.ClientSecret, "LocalApp", ApplicationEnvironment.Stage), options))
+            using (var context = StartContext(null, client: new DorraRioHttpClientV1(InsightsService.ClientId, InsightsService.ClientSecret, "LocalApp", ApplicationEnvironment.Stage)))
             {
                 await context.AddEventAsync(new Event { EventName = "V1_PROBE" });
                 WaitForLog(found => found.Count >= 5);
@@ -231,7 +230,7 @@ namespace DorraRio.Tests
                 Assert.Contains(InsightsService.UploadedLines(), line => (string)line["sessionId"] == context.SessionId && (string)line["event"] == "V1_PROBE");
             }
 
-            using (var context = new DorraRioContext(new DorraRioHttpClientV1(InsightsService.ClientId, "wrong-secret", "LocalApp", ApplicationEnvironment.Stage), options))
+            using (var context = StartContext(null, client: new DorraRioHttpClientV1(InsightsService.ClientId, "wrong-secret", "LocalApp", ApplicationEnvironment.Stage)))
             {
                 await context.AddEventAsync(new Event { EventName = "V1_REFUSED" });
                 WaitForLog(found => found.Count >= 5);

@@ -27,10 +27,13 @@ namespace DorraRio.Tests
 
         protected string UploadFolder => Path.Combine(AnalyticsFolder, "UPLOAD");
 
-        protected static DorraRioContext StartContext(string userId, bool session = true, bool ip = false, bool nps = false, int syncSeconds = 3600)
+        /// <summary>
+        /// Starts the SDK on the given client, by default the API-key client with the service's key.
+        /// </summary>
+        protected static DorraRioContext StartContext(string userId, bool session = true, bool ip = false, bool nps = false, int syncSeconds = 3600, DorraRio.Http.IHttpClient client = null)
         {
             var options = new AutoTrackingOptions { ShouldTrackSession = session, ShouldTrackIp = ip, ShouldTrackNPS = nps, autoSyncInterval = syncSeconds };
-            return new DorraRioContext(new DorraRioHttpClient(InsightsService.ApiKey, InsightsService.AppName), options, userId);
+            return new DorraRioContext(client ?? new DorraRioHttpClient(InsightsService.ApiKey, InsightsService.AppName), options, userId);
         }
 
         internal static List<JObject> ReadLines(string file) =>
