@@ -162,7 +162,11 @@ namespace DorraRio
                         SessionEventsController.eventCountMap[EventValue.SessionStart] = eventCount;
                     }
                 }
-
+            }
+            catch(Exception ex) { Console.WriteLine(ex.ToString()); }
+            // A survey load that fails leaves the session's start events to be written all the same.
+            try
+            {
                 SessionStartEvent sessionStart = new SessionStartEvent(deviceEventTracker.SystemInformation);
                 string networkStatus = deviceEventTracker.SystemInformation.IsNetworkConnected ? EventValue.NetworkOnName : EventValue.NetworkOffName;
                 DeviceInfoEvent deviceEvent = new DeviceInfoEvent(deviceEventTracker.SystemInformation);
@@ -172,8 +176,10 @@ namespace DorraRio
                 // follow it in the log.
                 List<IEvent> events = new List<IEvent>(){ sessionStart, deviceEvent, networkEvent, batteryEvent};
                 if (deviceEventTracker.AutoTrackingOptions.ShouldTrackIp) {
+                    string loggedIp = deviceEventTracker.SystemInformation.UserIp;
                     await SyncUserIp();
-                    if (deviceEventTracker.SystemInformation.UserIp != null) {
+                    // SyncUserIp already logs an address that changed, as the session id is set.
+                    if (deviceEventTracker.SystemInformation.UserIp != null && deviceEventTracker.SystemInformation.UserIp == loggedIp) {
                         events.Add(new UserIpEvent(deviceEventTracker.SystemInformation.UserIp, deviceEventTracker.SystemInformation));
                     }
                 }
@@ -188,7 +194,9 @@ namespace DorraRio
 
         private async Task RecordSessionEndEvent()
         {
-            if (deviceEventTracker.AutoTrackingOptions.ShouldTrackSession)
+            // Only an open session is ended, so a second idle timeout or a background change after
+            // one writes no stop event.
+            if (deviceEventTracker.AutoTrackingOptions.ShouldTrackSession && SessionEventsController.SessionId != null)
             {
                 Event _event = new Event();
                 _event.EventName = EventValue.SessionStop;
@@ -323,7 +331,7 @@ namespace DorraRio
                 return;
             }
 
-            await RecordSessionStart(null, true);
+            await RecordSessionStart(platformEvents, true);
         }
 
         public async Task LogSessionEnd()
@@ -359,20 +367,19 @@ namespace DorraRio
                 }
             }
 
-            // Clearing the attributes also removes the user id, so it has to be set again for the
-            // next session.
+            // The sync sends the counts under the user id, so the attributes are cleared after it;
+            // that also removes the user id, so it has to be set again for the next session.
             SessionEventsController.SessionId = null;
-            this.SessionEventsController.AdditionalProperties.Clear();
             await SyncAnalyticsData();   
+            this.SessionEventsController.AdditionalProperties.Clear();
         }
 
         public void SetUserIdForSession(string userId)
         {
             if(USER_ID_KEY != null)
             {
-                // Dictionary.Add throws if the key is already present, which the constructor's
-                // initial entry makes the case.
-                this.SessionEventsController.AdditionalProperties.Add(USER_ID_KEY, userId);
+                // Replaces the id that the constructor or an earlier call set.
+                this.SessionEventsController.AdditionalProperties[USER_ID_KEY] = userId;
             }
         }
 

@@ -150,7 +150,7 @@ namespace DorraRio
 				request.Content = jsonContent;
 			}
 
-			var response = await objectClient.SendAsync(request);
+			var response = await objectClient.SendAsync(request, cancellationToken);
 			Logger.Instance.Log("HTTP Response Message : " + response.ToString(), TraceEventType.Information);
 			// Any non-success status throws with the response text, so callers must catch.
 			if (!response.IsSuccessStatusCode) throw new Exception(response.ToString());

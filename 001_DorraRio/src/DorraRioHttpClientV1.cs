@@ -39,17 +39,18 @@ namespace DorraRio
 			this.clientSecret = clientSecret;
 			this.applicationName = applicationName;
 			endpoints = Endpoints.GetEndpoints(applicationEnvironment);
+			objectClient = new HttpClient();
 			if (clientId.isNullOrEmpty()) throw new ArgumentNullException(nameof(clientId));
 			if (clientSecret.isNullOrEmpty()) throw new ArgumentNullException(nameof(clientSecret));
 			// Whitespace-only values are rejected too, because isNullOrEmpty treats them as empty.
 			if (applicationName.isNullOrEmpty()) throw new ArgumentNullException(nameof(applicationName));
 		}
 
-		private async Task addAuthenticationToken()
+		private async Task addAuthenticationToken(CancellationToken cancellationToken)
 		{
 			// A separate client with a 10-second timeout keeps the Basic credentials out of the
-			// data client's default headers.
-			var authHttpClient = new HttpClient();
+			// data client's default headers; it is disposed with its response after each fetch.
+			using var authHttpClient = new HttpClient();
 			var request = new HttpRequestMessage(HttpMethod.Post.ToSystemHTTPMethod(), endpoints.AuthenticationAPI);
 			// The Basic value is Base64 of "id:secret" in ASCII; for example, id "a" and secret
 			// "b" give "YTpi".
@@ -64,7 +65,7 @@ namespace DorraRio
 			content.Add("tenantDomain", "insights.example");
 			content.Add("scope", applicationName);
 			request.Content = new FormUrlEncodedContent(content);
-			var response = await authHttpClient.SendAsync(request);
+			using var response = await authHttpClient.SendAsync(request, cancellationToken);
 			// Rejected credentials surface as UnauthorizedAccessException, distinct from the plain
 			// Exception thrown for data requests.
 			if (!response.IsSuccessStatusCode) throw new UnauthorizedAccessException(response.ToString());
@@ -72,8 +73,7 @@ namespace DorraRio
 			var responseContent = await dorraRioResponse.Initialize(response);
 			JObject json = JObject.Parse(responseContent.Content);
 			JToken accessToken = json["access_token"];
-			// The header is added to objectClient, so CreateRequest must run first. If the
-			// response has no access_token, the header becomes "Bearer " with nothing after it.
+			// If the response has no access_token, the header becomes "Bearer " with nothing after it.
 			AddHeader("Authorization", "Bearer " + Convert.ToString(accessToken));
 		}
 
@@ -159,9 +159,9 @@ namespace DorraRio
 		{
 			uploadData = null;
 			jsonContent = null;
-			// A fresh HttpClient per request drops the previous request's headers, including the
-			// old bearer token, so each send authenticates again.
-			objectClient = new HttpClient();
+			// The previous request's bearer token is dropped, so each send authenticates again and
+			// an unauthenticated send goes without it. Other headers stay on the client.
+			objectClient.DefaultRequestHeaders.Authorization = null;
 			this.uri = uri ?? new Uri(endpoints.InsightsAPI, relativePath);
 			method = httpMethod;
 			return this;
@@ -177,7 +177,7 @@ namespace DorraRio
 			// defaults to false.
 			if (authenticate)
 			{
-				await addAuthenticationToken();
+				await addAuthenticationToken(cancellationToken);
 			}
 			if (uploadData != null)
 			{
@@ -190,7 +190,7 @@ namespace DorraRio
 				request.Content = jsonContent;
 			}
 
-			var response = await objectClient.SendAsync(request);
+			using var response = await objectClient.SendAsync(request, cancellationToken);
 			// Any non-success status throws with the response text, so callers must catch.
 			if (!response.IsSuccessStatusCode) throw new Exception(response.ToString());
 			var dorraRioResponse = new DorraRioHttpResponse();

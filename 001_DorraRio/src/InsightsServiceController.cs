@@ -240,17 +240,14 @@ namespace DorraRio
             try
             {
                 Logger.Instance.Log("Called syncanalyticsdata", System.Diagnostics.TraceEventType.Information);
-                // The volatile flag only guards against overlapping syncs loosely; the check and
-                // the set below are separate steps, so two callers can both pass this check before
-                // either sets it.
+                // The flag is set before the reachability check is awaited, so a second caller
+                // arriving during the check or the upload is turned away.
                 if (!isSynchingFile)
                 {
+                    isSynchingFile = true;
                     bool readytoSync = await validateAsync(fileCache);
                     if (readytoSync)
                     {
-                        // Set before the move so that a second caller arriving during the upload
-                        // is turned away.
-                        isSynchingFile = true;
                         //Move the usage logfile to temp folder with GUID
                         try
                         {
@@ -271,10 +268,9 @@ namespace DorraRio
                         }
                         // Uploads every file in the upload directory, including files left from
                         // earlier failed syncs, not only the one just moved.
-                        await uploadFilesAsync(fileCache);
-                        isSynchingFile = false;
-                        success = true;
+                        success = await uploadFilesAsync(fileCache);
                     }
+                    isSynchingFile = false;
                 }
                 else
                 {
@@ -321,18 +317,28 @@ namespace DorraRio
         {
             var cancellationToken = default(CancellationToken);
             // Files that fail to upload stay in the directory and are retried on the next sync.
+            // A file whose upload throws does not stop the files after it; the result is false then.
+            bool uploaded = true;
             var paths = fileCache.GetUploadableFiles();
             foreach (var path in paths)
             {
-                if (await uploadFileAsync(path, cancellationToken))
+                try
                 {
-                    // A file is deleted only after its upload returns OK.
-                    fileCache.Delete(path);
-                    Logger.Instance.Log($"Sync success and file deleted in path : {path}", System.Diagnostics.TraceEventType.Information);
+                    if (await uploadFileAsync(path, cancellationToken))
+                    {
+                        // A file is deleted only after its upload returns OK.
+                        fileCache.Delete(path);
+                        Logger.Instance.Log($"Sync success and file deleted in path : {path}", System.Diagnostics.TraceEventType.Information);
+                    }
+                }
+                catch (Exception exp)
+                {
+                    Logger.Instance.Log(exp, "uploadFileAsync");
+                    uploaded = false;
                 }
             }
             Logger.Instance.Log("uploadFilesAsync completed", System.Diagnostics.TraceEventType.Information);
-            return true;
+            return uploaded;
         }
 
         /// <summary>
@@ -485,9 +491,9 @@ namespace DorraRio
                     var body = JObject.Parse(responseContent);
                     if (body.Type == JTokenType.Object)
                     {
-                        // "errorcode" is preferred over "code"; if neither exists, errorCode
-                        // becomes null and the "UNKNOWN" default is lost.
-                        errorCode = body.Value<string>("errorcode") ?? body.Value<string>("code");
+                        // "errorcode" is preferred over "code"; if neither exists, errorCode keeps
+                        // the "UNKNOWN" default.
+                        errorCode = body.Value<string>("errorcode") ?? body.Value<string>("code") ?? errorCode;
                         message = body.Value<string>("message");
                         foreach (var pair in body)
                         {
@@ -505,7 +511,7 @@ namespace DorraRio
             }
 
             // Falls back to a fixed message when the parsed message is empty.
-            var error = new InvalidServiceOperationException(errorCode, !string.IsNullOrWhiteSpace(message) ? message : string.Format(System.Globalization.CultureInfo.InvariantCulture, "Unknown error", response.ReasonPhrase))
+            var error = new InvalidServiceOperationException(errorCode, !string.IsNullOrWhiteSpace(message) ? message : string.Format(System.Globalization.CultureInfo.InvariantCulture, "Unknown error: {0}", response.ReasonPhrase))
             { StatusCode = (int)response.StatusCode };
             foreach (var pair in data)
             {

@@ -87,8 +87,9 @@ namespace DorraRio
         /// <param name="type"> severity of the log event.</param>
         public void Log(String info, TraceEventType type = TraceEventType.Information)
         {
-            // Each call takes the next event id, so ids follow call order on the single instance.
-            source.TraceEvent(type, loggerIndex++, info);
+            // Each call takes the next event id, atomically, so ids follow call order on the single
+            // instance even when threads log at once.
+            source.TraceEvent(type, Interlocked.Increment(ref loggerIndex) - 1, info);
             if (EnableFileLogging)
             {
                 // The append runs on the thread pool and the caller waits for it. Log returns only
@@ -162,7 +163,7 @@ namespace DorraRio
                 sucess = false;
                 // The failure goes to the trace source directly, not back through Log. Otherwise a
                 // failing write could start another file write.
-                source.TraceEvent(TraceEventType.Information, loggerIndex++, "Unable to write debug log file");
+                source.TraceEvent(TraceEventType.Information, Interlocked.Increment(ref loggerIndex) - 1, "Unable to write debug log file");
             }
             finally
             {

@@ -45,9 +45,10 @@ namespace DorraRio
                     int triggerPoint = 0;
                     foreach (Rules npsRule in npsRules)
                     {
-                        // Assumes every rule's event has a matching detail entry; a missing entry
-                        // yields null and the lookups below throw.
-                        Details eventCountDetails = Array.Find(eventCountResponse.Details, o => o.EventName == npsRule.EventName);
+                        // A rule's event that the user has never fired has no detail entry; it
+                        // counts as 0 events, never surveyed.
+                        Details eventCountDetails = Array.Find(eventCountResponse.Details, o => o.EventName == npsRule.EventName)
+                            ?? new Details { EventName = npsRule.EventName, Survey = new Model.Survey() };
                         if (npsRule.RuleCondition == "once every" && npsRule.RuleType == "count") {
                             // TriggerPoint is a numeric string for count rules; a non-numeric
                             // value throws FormatException.

@@ -36,20 +36,22 @@ namespace DorraRio.NETStandard
         private void calculateMemory(){
             try{
                 var Mos = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-                var Moc = new ManagementObjectSearcher(Mos); 
-                var query = Moc.Get();            
-                // If several rows come back, the last one that parses wins.
-                foreach (ManagementObject mo in query){
-                    int value;
-                    //TotalMemory
-                    if (Int32.TryParse(Convert.ToString(mo["TotalVisibleMemorySize"]), out value)){
-                        // WMI reports kilobytes; integer division truncates, e.g. 16777216 gives
-                        // "16384Mb".
-                        systemTotalMemory = (value / 1024).ToString()+"Mb";
-                    }
-                    //AvailableMemory
-                    if (Int32.TryParse(Convert.ToString(mo["FreePhysicalMemory"]), out value)){
-                        systemAvailableMemory = (value / 1024).ToString()+"Mb";
+                using (var Moc = new ManagementObjectSearcher(Mos))
+                using (var query = Moc.Get())
+                {
+                    // If several rows come back, the last one that parses wins.
+                    foreach (ManagementObject mo in query){
+                        int value;
+                        //TotalMemory
+                        if (Int32.TryParse(Convert.ToString(mo["TotalVisibleMemorySize"]), out value)){
+                            // WMI reports kilobytes; integer division truncates, e.g. 16777216 gives
+                            // "16384Mb".
+                            systemTotalMemory = (value / 1024).ToString()+"Mb";
+                        }
+                        //AvailableMemory
+                        if (Int32.TryParse(Convert.ToString(mo["FreePhysicalMemory"]), out value)){
+                            systemAvailableMemory = (value / 1024).ToString()+"Mb";
+                        }
                     }
                 }
             }catch(Exception ex){

@@ -84,13 +84,15 @@ namespace DorraRio.NETStandard
         {
             int batteryLevel = 0;
             var wmiQuery = new ObjectQuery("Select * FROM Win32_Battery");
-            var searcher = new ManagementObjectSearcher(wmiQuery);
-            ManagementObjectCollection collection = searcher.Get();
-            // With several batteries, the last one that reports a charge wins.
-            foreach(ManagementObject mo in collection)
+            using (var searcher = new ManagementObjectSearcher(wmiQuery))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                if (mo["EstimatedChargeRemaining"] != null)
-                    batteryLevel = System.Int32.Parse(mo["EstimatedChargeRemaining"].ToString());
+                // With several batteries, the last one that reports a charge wins.
+                foreach(ManagementObject mo in collection)
+                {
+                    if (mo["EstimatedChargeRemaining"] != null)
+                        batteryLevel = System.Int32.Parse(mo["EstimatedChargeRemaining"].ToString());
+                }
             }
             return batteryLevel;
         }
@@ -102,11 +104,14 @@ namespace DorraRio.NETStandard
         {
             string systemName = String.Empty;
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-            foreach (var managementObject in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                systemName = managementObject["Caption"].ToString();
-                break;
+                foreach (var managementObject in collection)
+                {
+                    systemName = managementObject["Caption"].ToString();
+                    break;
+                }
             }
 
             return systemName;

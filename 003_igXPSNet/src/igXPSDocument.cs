@@ -403,7 +403,8 @@ namespace igXPSNet
         /// <summary>
         /// Copies bufferSize bytes out of the caller's memory, so the caller's buffer is not held
         /// once this returns. The previous document is detached only after the new one has opened
-        /// successfully, so a failed load keeps the old document.
+        /// successfully, so a failed open keeps the old document; when reading the new one's
+        /// pages fails, no document stays loaded.
         /// </summary>
         public void LoadDocumentFromBuffer(IntPtr buffer, int bufferSize)
         {
@@ -436,6 +437,12 @@ namespace igXPSNet
                 if (newsDocPack != null)
                     newsDocPack.Close();
                 PackageStore.RemovePackage(packLocation);
+                // The new document may already have replaced the old one; it goes with its package.
+                if (m_xpsDocument != null && m_xpsDocument.Uri == packLocation)
+                {
+                    m_xpsDocument = null;
+                    m_DocSequence = null;
+                }
 
                 throw e;
             }
@@ -560,40 +567,50 @@ namespace igXPSNet
                                                                  FileMode.CreateNew,
                                                                  FileAccess.ReadWrite);
                         PackageStore.AddPackage(packLocation, targetPackage);
-                        targetDocument = new XpsDocument(targetPackage, CompressionOption.Maximum, packLocation.ToString());
-                        XpsDocumentWriter docWriter = XpsDocument.CreateXpsDocumentWriter(targetDocument);
-                        VisualsToXpsDocument visWriter = (VisualsToXpsDocument)docWriter.CreateVisualsCollator();
-                        visWriter.BeginBatchWrite();
-                        for (int i = 0, j = 0; i <= numPages; i++)
+                        try
                         {
-                            // Create a new PrintTicket so we can specify the size of each page
-                            PrintTicket pageTicket = new PrintTicket();
-                            Visual source;
-                            if (i == pageNum)
+                            targetDocument = new XpsDocument(targetPackage, CompressionOption.Maximum, packLocation.ToString());
+                            XpsDocumentWriter docWriter = XpsDocument.CreateXpsDocumentWriter(targetDocument);
+                            VisualsToXpsDocument visWriter = (VisualsToXpsDocument)docWriter.CreateVisualsCollator();
+                            visWriter.BeginBatchWrite();
+                            for (int i = 0, j = 0; i <= numPages; i++)
                             {
-                                source = (page as CXPSPage).m_containerVisual;
-                                // Each page gets its own PrintTicket so that its media size
-                                // matches that page, rather than a single size applied to the
-                                // whole document.
-                                pageTicket.PageMediaSize = new PageMediaSize(page.GetWidth(), page.GetHeight());
-                            }
-                            else
-                            {
-                                DocumentPage iPage = m_DocSequence.DocumentPaginator.GetPage(j);
-                                System.Windows.Documents.FixedPage doc = iPage.Visual as System.Windows.Documents.FixedPage;
+                                // Create a new PrintTicket so we can specify the size of each page
+                                PrintTicket pageTicket = new PrintTicket();
+                                Visual source;
+                                if (i == pageNum)
+                                {
+                                    source = (page as CXPSPage).m_containerVisual;
+                                    // Each page gets its own PrintTicket so that its media size
+                                    // matches that page, rather than a single size applied to the
+                                    // whole document.
+                                    pageTicket.PageMediaSize = new PageMediaSize(page.GetWidth(), page.GetHeight());
+                                }
+                                else
+                                {
+                                    DocumentPage iPage = m_DocSequence.DocumentPaginator.GetPage(j);
+                                    System.Windows.Documents.FixedPage doc = iPage.Visual as System.Windows.Documents.FixedPage;
 
-                                ContainerVisual containerVisual = new ContainerVisual();
-                                // The page is wrapped in a ContainerVisual before it is passed to
-                                // the collator, in the same way as the other writers here.
-                                containerVisual.Children.Add(doc);
-                                source = containerVisual as Visual;
+                                    ContainerVisual containerVisual = new ContainerVisual();
+                                    // The page is wrapped in a ContainerVisual before it is passed to
+                                    // the collator, in the same way as the other writers here.
+                                    containerVisual.Children.Add(doc);
+                                    source = containerVisual as Visual;
 
-                                pageTicket.PageMediaSize = new PageMediaSize(doc.Width, doc.Height);
-                                j++;
+                                    pageTicket.PageMediaSize = new PageMediaSize(doc.Width, doc.Height);
+                                    j++;
+                                }
+                                visWriter.Write(source, pageTicket);
                             }
-                            visWriter.Write(source, pageTicket);
+                            visWriter.EndBatchWrite();
                         }
-                        visWriter.EndBatchWrite();
+                        catch (Exception e)
+                        {
+                            // A failed write leaves no temporary package registered or open.
+                            PackageStore.RemovePackage(packLocation);
+                            targetPackage.Close();
+                            throw e;
+                        }
                     }
                 }
             }
@@ -614,6 +631,7 @@ namespace igXPSNet
                     {
                         Detach();
                         m_xpsDocument = targetDocument;
+                        GetDocSequence();
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace System.Management
             properties.TryGetValue(propertyName, out var value) ? value : null;
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
     {
         private readonly List<ManagementObject> rows;
 
@@ -45,9 +45,16 @@ namespace System.Management
         public IEnumerator<ManagementObject> GetEnumerator() => rows.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>
+        /// Holds no handles here, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string PowerSupplyFolder = "/sys/class/power_supply";
         private readonly ObjectQuery query;
@@ -81,6 +88,13 @@ namespace System.Management
                 }
             }
             return new ManagementObjectCollection(rows);
+        }
+
+        /// <summary>
+        /// Holds no handles here, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private static ManagementObject OperatingSystem()

@@ -79,18 +79,26 @@ namespace DorraRio.Tests
         [Fact]
         public async Task ManualSessionStartsEndsAndTakesANewUserId()
         {
-            using var context = StartContext("u-manual", session: false);
+            var eventName = (string)InsightsService.Rules.First(rule => (string)rule["ruleType"] == "count")["eventName"];
+            var uid = "u-manual-" + Guid.NewGuid().ToString("N");
+            using var context = StartContext("u-first", session: false, nps: true);
             Assert.Null(context.SessionId);
 
-            await context.LogSessionStart();
+            context.SetUserIdForSession(uid);
+            await context.LogSessionStart(new List<IEvent> { new Event { EventName = "PLATFORM_READY" } });
             var sessionId = context.SessionId;
-            AssertStartLines(WaitForLog(found => found.Count >= 4), sessionId, "u-manual");
+            await context.AddEventAsync(new Event { EventName = eventName });
+            var lines = WaitForLog(found => found.Count >= 6);
+            AssertStartLines(lines, sessionId, uid);
+            Assert.Equal(new[] { "PLATFORM_READY", eventName }, EventNames(lines.Skip(4)));
 
-            // The end syncs by itself, so its lines are read where the upload took them.
+            // The end syncs by itself, so its lines are read where the upload took them, and the
+            // survey counts go back under the session's user id.
             await context.LogSessionEnd();
             Assert.Null(context.SessionId);
             var uploaded = InsightsService.UploadedLines().Where(line => (string)line["sessionId"] == sessionId).ToList();
             Assert.Equal("SESSION_END", (string)uploaded.Last()["event"]);
+            Assert.Equal(1, InsightsService.StoredCount(await InsightsService.EventDetails(uid), eventName));
 
             await context.LogSessionEnd();
             Assert.Empty(ReadLines(LogFile));
@@ -98,6 +106,31 @@ namespace DorraRio.Tests
             context.SetUserIdForSession("u-next");
             await context.LogSessionStart();
             AssertStartLines(WaitForLog(found => found.Count >= 4), context.SessionId, "u-next");
+        }
+
+        [Fact]
+        public void IdleTimeoutEndsTheSessionOnce()
+        {
+            var idleSeconds = typeof(AnalyticsContext).GetField("_idleTimeInterval", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var interval = idleSeconds.GetValue(null);
+            idleSeconds.SetValue(null, 1);
+            try
+            {
+                var uid = "u-idle-" + Guid.NewGuid().ToString("N");
+                List<JObject> Lines() => InsightsService.UploadedLines().Concat(ReadLines(LogFile)).Where(line => (string)line["insightsUid"] == uid).ToList();
+                using var context = StartContext(uid);
+                WaitFor(Lines, lines => lines.Any(line => (string)line["event"] == "SESSION_END") && !File.Exists(LogFile));
+                Assert.Null(context.SessionId);
+
+                // An event after the end starts the idle timer again; it must not end a second session.
+                context.LogException("stack", "after the session");
+                WaitFor(Lines, lines => lines.Any(line => (string)line["event"] == "DIAGNOSTICS") && !File.Exists(LogFile));
+                Assert.Single(Lines(), line => (string)line["event"] == "SESSION_END");
+            }
+            finally
+            {
+                idleSeconds.SetValue(null, interval);
+            }
         }
 
         [Fact]
@@ -222,7 +255,7 @@ namespace DorraRio.Tests
         [Fact]
         public async Task ClientCredentialsUploadAndWrongSecretKeepsTheLog()
         {
-            using (var context = StartContext(null, client: new DorraRioHttpClientV1(InsightsService.ClientId, InsightsService.ClientSecret, "LocalApp", ApplicationEnvironment.Stage)))
+            using (var context = StartContext(null, client: new DorraRioHttpClientV1(InsightsService.ClientId, InsightsService.ClientSecret, "LocalApp", ApplicationEnvironment.Stage).AddUserAgent("LocalApp", "1.0")))
             {
                 await context.AddEventAsync(new Event { EventName = "V1_PROBE" });
                 WaitForLog(found => found.Count >= 5);

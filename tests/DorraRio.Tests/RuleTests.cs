@@ -1,6 +1,8 @@
 using System.Net;
 using DorraRio.Http;
+using DorraRio.Interface;
 using DorraRio.Model;
+using DorraRio.NETStandard;
 using DorraRio.Utilities;
 using Newtonsoft.Json;
 using Xunit;
@@ -31,6 +33,7 @@ namespace DorraRio.Tests
                     Rule("DUE", "count", "5"), Rule("NOT_MULTIPLE", "count", "5"), Rule("NOT_PAST", "count", "5"),
                     Rule("LAST_SAYS_NO", "count", "5"), Rule("LAST_SAYS_NO", "count", "3"),
                     Rule("LAST_SAYS_YES", "count", "3"), Rule("LAST_SAYS_YES", "count", "5"),
+                    Rule("NEVER_FIRED", "count", "5"), Rule("NEVER_FIRED_EITHER", "duration", "30D"),
                 },
                 Detail("DUE", 10, displayedAt: 7), Detail("NOT_MULTIPLE", 12, displayedAt: 7), Detail("NOT_PAST", 10, displayedAt: 10),
                 Detail("LAST_SAYS_NO", 10), Detail("LAST_SAYS_YES", 10));
@@ -40,6 +43,8 @@ namespace DorraRio.Tests
             Assert.False(snapshot["NOT_PAST"]);
             Assert.False(snapshot["LAST_SAYS_NO"]);
             Assert.True(snapshot["LAST_SAYS_YES"]);
+            Assert.False(snapshot["NEVER_FIRED"]);
+            Assert.False(snapshot["NEVER_FIRED_EITHER"]);
         }
 
         [Fact]
@@ -53,6 +58,39 @@ namespace DorraRio.Tests
             Assert.True(snapshot["OLD"]);
             Assert.False(snapshot.ContainsKey("RECENT"));
             Assert.False(snapshot["NEVER"]);
+        }
+
+        /// <summary>
+        /// A service whose survey count request fails, as InsightsServiceController reports it: null.
+        /// </summary>
+        private sealed class CountsFailService : IInsightsServiceController
+        {
+            public IHttpClient HttpClient => null;
+            public Task<string> GetClientIpAsync(CancellationToken cancellationToken) => Task.FromResult<string>(null);
+            public Task<EventDetailsResponse> GetUserEventCount(string userId, string eventName, CancellationToken cancellationToken) => Task.FromResult<EventDetailsResponse>(null);
+            public Task<EventDetailsResponse> GetNPSRules(CancellationToken cancellationToken) =>
+                Task.FromResult(new EventDetailsResponse { NPS = new NPS { Rules = new[] { Rule("SAVED", "count", "4") } } });
+            public Task<EventDetailsResponse> UpdateEventCount(DorraRio.Shared.Shared.EventCount eventCount, string userId, CancellationToken cancellationToken) => Task.FromResult<EventDetailsResponse>(null);
+            public Task<bool> SyncAllLogFileAsync(IFileCache fileCache) => Task.FromResult(false);
+        }
+
+        private sealed class CountsFailContext : AnalyticsContext
+        {
+            public CountsFailContext(IAutoTrackingOptions options)
+                : base(new CountsFailService(), new InsightsFileCache(), new DeviceEventTracker(new SystemInfo(), options), "u-counts-fail")
+            {
+            }
+
+            public override IPerformanceValues GetPerformanceValues() => null;
+        }
+
+        [Fact]
+        public void SurveyLoadFailureStillWritesTheSessionStart()
+        {
+            using var context = new CountsFailContext(new AutoTrackingOptions { ShouldTrackSession = true, ShouldTrackNPS = true, autoSyncInterval = 3600 });
+            var lines = WaitFor(() => ReadLines(LogFile), found => found.Count >= 4);
+            Assert.Equal(new[] { "SESSION_START", "DEVICE_INFO" }, EventNames(lines.Take(2)));
+            Assert.False(context.showNPSDialogBasedOnRules("SAVED"));
         }
 
         [Fact]
@@ -106,8 +144,39 @@ namespace DorraRio.Tests
             Assert.Equal(502, text.StatusCode);
         }
 
+        /// <summary>
+        /// Notes each request; with no handler behind it, it answers OK itself.
+        /// </summary>
+        private sealed class Recorder : DelegatingHandler
+        {
+            private readonly string name;
+            private readonly List<string> seen;
+
+            public Recorder(string name, List<string> seen)
+            {
+                this.name = name;
+                this.seen = seen;
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                seen.Add(name + " " + request.Method);
+                return InnerHandler == null ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)) : base.SendAsync(request, cancellationToken);
+            }
+        }
+
         [Fact]
-        public void RequestHeadersAndUrisAreBuiltAndEscaped()
+        public async Task CatalystClientSendsThroughTheGivenHandlers()
+        {
+            var seen = new List<string>();
+            using var client = new CatalystClient(new Recorder("inner", seen), "app", new Recorder("first", seen), new Recorder("second", seen));
+            using var response = await client.PutAsync(new Uri("https://upload.example/file"), new StringContent("log"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(new[] { "first PUT", "second PUT", "inner PUT" }, seen);
+        }
+
+        [Fact]
+        public async Task HeadersAndUrisAreBuiltEscapedAndReadBack()
         {
             var product = HttpHeaderExtensions.CreateProductInfoHeader("My App (beta)!", "1.0, rc#1");
             Assert.Equal("MyAppbeta", product.Product.Name);
@@ -120,6 +189,12 @@ namespace DorraRio.Tests
             Assert.Equal("q=a%20b&k%26=x%3Dy", UriUtils.GetQueryString(new Dictionary<string, string> { { "q", "a b" }, { "k&", "x=y" } }));
             Assert.Equal("/a?x=1&y=2", UriUtils.AppendQuery("/a?x=1", "?y=2"));
             Assert.Equal("/a?y=2", UriUtils.AppendQuery("/a", "y=2"));
+
+            var message = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}") };
+            message.Headers.ETag = new System.Net.Http.Headers.EntityTagHeaderValue("\"v1\"");
+            var response = await new DorraRioHttpResponse().Initialize(message);
+            Assert.Equal("\"v1\"", response.Headers["ETag"]);
+            Assert.Equal("text/plain; charset=utf-8", response.Headers["Content-Type"]);
         }
 
         [Fact]

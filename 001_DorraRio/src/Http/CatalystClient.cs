@@ -33,8 +33,16 @@ namespace DorraRio.Http
         /// <param name="handlers"></param>
         public CatalystClient(HttpMessageHandler innerHandler, string appName, params DelegatingHandler[] handlers)
         {
-            // This instance owns the HttpClient and disposes it in Dispose(bool).
-            this.objectClient = new HttpClient();
+            // The handlers wrap the inner handler, the first outermost; without an inner handler
+            // the default one is used. This instance owns the HttpClient and disposes it in
+            // Dispose(bool).
+            HttpMessageHandler pipeline = innerHandler ?? DefaultHandlerFactory();
+            foreach (DelegatingHandler handler in handlers.Reverse())
+            {
+                handler.InnerHandler = pipeline;
+                pipeline = handler;
+            }
+            this.objectClient = new HttpClient(pipeline);
             this._appName = appName;
         }
 

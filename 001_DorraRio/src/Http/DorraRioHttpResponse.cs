@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
@@ -54,7 +55,9 @@ namespace DorraRio.Http
         {
             // The whole body is read before the status check, so a failure message can include it.
             this.Content = await httpResponseMessage.Content.ReadAsStringAsync();
-            this.Headers = new Dictionary<string, string>();
+            // The response's own headers and its content headers, each with its values joined.
+            this.Headers = httpResponseMessage.Headers.Concat(httpResponseMessage.Content.Headers)
+                .ToDictionary(header => header.Key, header => string.Join(", ", header.Value));
             this.IsSuccessStatusCode = httpResponseMessage.IsSuccessStatusCode;
             this.ReasonPhrase = httpResponseMessage.ReasonPhrase;
             // The cast keeps the numeric code, so it reads correctly only where

@@ -238,7 +238,12 @@ namespace DorraRio.Http
                 }
             }
             
-            return await new DorraRioHttpResponse().Initialize(response);
+            // The body is read in full, so the response and the request are released afterwards.
+            using (this.request)
+            using (response)
+            {
+                return await new DorraRioHttpResponse().Initialize(response);
+            }
         }
     }
 }
