@@ -159,9 +159,10 @@ namespace DorraRio
 		{
 			uploadData = null;
 			jsonContent = null;
-			// The previous request's bearer token is dropped, so each send authenticates again and
-			// an unauthenticated send goes without it. Other headers stay on the client.
-			objectClient.DefaultRequestHeaders.Authorization = null;
+			// A fresh HttpClient per request drops the previous request's headers, including the
+			// old bearer token, so each send authenticates again. The previous client is disposed.
+			objectClient.Dispose();
+			objectClient = new HttpClient();
 			this.uri = uri ?? new Uri(endpoints.InsightsAPI, relativePath);
 			method = httpMethod;
 			return this;
