@@ -30,7 +30,7 @@ namespace DorraRio
 		{
 			this.appKey = appKey;
 			this.appName = appName;
-			objectClient = new HttpClient();
+			httpClient = new HttpClient();
 			// Whitespace-only values are rejected too, because isNullOrEmpty treats them as empty.
 			if (appKey.isNullOrEmpty()) throw new ArgumentNullException(nameof(appKey));
 			if (appName.isNullOrEmpty()) throw new ArgumentNullException(nameof(appName));
@@ -45,7 +45,7 @@ namespace DorraRio
 
 		private void AddUserAgent(ProductInfoHeaderValue entry)
 		{
-			var headers = objectClient.DefaultRequestHeaders.UserAgent;
+			var headers = httpClient.DefaultRequestHeaders.UserAgent;
 			// Keeps one User-Agent entry per product name, compared case-insensitively. A later
 			// call for the same product with another version is ignored.
 			if (!headers.Any(hv => hv.Product.Name.Equals(entry.Product.Name, StringComparison.OrdinalIgnoreCase)))
@@ -76,7 +76,7 @@ namespace DorraRio
 				// builder chains keep going.
 				if (!string.IsNullOrEmpty(value))
 				{
-					objectClient.DefaultRequestHeaders.Add(name, value);
+					httpClient.DefaultRequestHeaders.Add(name, value);
 				}
 			}
 			catch (Exception e)
@@ -97,7 +97,7 @@ namespace DorraRio
 		{
 			if (disposing)
 			{
-				objectClient.Dispose();
+				httpClient.Dispose();
 			}
 		}
 		#endregion
@@ -133,7 +133,7 @@ namespace DorraRio
 			return this;
 		}
 
-		private HttpClient objectClient;
+		private HttpClient httpClient;
 
 		public async Task<DorraRioHttpResponse> SendAsync(CancellationToken cancellationToken, bool authenticate = false)
 		{
@@ -150,7 +150,7 @@ namespace DorraRio
 				request.Content = jsonContent;
 			}
 
-			var response = await objectClient.SendAsync(request, cancellationToken);
+			var response = await httpClient.SendAsync(request, cancellationToken);
 			Logger.Instance.Log("HTTP Response Message : " + response.ToString(), TraceEventType.Information);
 			// Any non-success status throws with the response text, so callers must catch.
 			if (!response.IsSuccessStatusCode) throw new Exception(response.ToString());

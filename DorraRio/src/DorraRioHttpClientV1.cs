@@ -39,7 +39,7 @@ namespace DorraRio
 			this.clientSecret = clientSecret;
 			this.applicationName = applicationName;
 			endpoints = Endpoints.GetEndpoints(applicationEnvironment);
-			objectClient = new HttpClient();
+			httpClient = new HttpClient();
 			if (clientId.isNullOrEmpty()) throw new ArgumentNullException(nameof(clientId));
 			if (clientSecret.isNullOrEmpty()) throw new ArgumentNullException(nameof(clientSecret));
 			// Whitespace-only values are rejected too, because isNullOrEmpty treats them as empty.
@@ -84,7 +84,7 @@ namespace DorraRio
 
 		private void AddUserAgent(ProductInfoHeaderValue entry)
 		{
-			var headers = objectClient.DefaultRequestHeaders.UserAgent;
+			var headers = httpClient.DefaultRequestHeaders.UserAgent;
 			if (!headers.Any(hv => hv.Product.Name.Equals(entry.Product.Name, StringComparison.OrdinalIgnoreCase)))
 			{
 				headers.Add(entry);
@@ -111,7 +111,7 @@ namespace DorraRio
 			{
 				if (!string.IsNullOrEmpty(value))
 				{
-					objectClient.DefaultRequestHeaders.Add(name, value);
+					httpClient.DefaultRequestHeaders.Add(name, value);
 				}
 			}
 			catch (Exception e)
@@ -132,7 +132,7 @@ namespace DorraRio
 		{
 			if (disposing)
 			{
-				objectClient.Dispose();
+				httpClient.Dispose();
 			}
 		}
 		#endregion
@@ -161,14 +161,14 @@ namespace DorraRio
 			jsonContent = null;
 			// A fresh HttpClient per request drops the previous request's headers, including the
 			// old bearer token, so each send authenticates again. The previous client is disposed.
-			objectClient.Dispose();
-			objectClient = new HttpClient();
+			httpClient.Dispose();
+			httpClient = new HttpClient();
 			this.uri = uri ?? new Uri(endpoints.InsightsAPI, relativePath);
 			method = httpMethod;
 			return this;
 		}
 
-		private HttpClient objectClient;
+		private HttpClient httpClient;
 
 		public async Task<DorraRioHttpResponse> SendAsync(CancellationToken cancellationToken, bool authenticate = true)
 		{
@@ -191,7 +191,7 @@ namespace DorraRio
 				request.Content = jsonContent;
 			}
 
-			using var response = await objectClient.SendAsync(request, cancellationToken);
+			using var response = await httpClient.SendAsync(request, cancellationToken);
 			// Any non-success status throws with the response text, so callers must catch.
 			if (!response.IsSuccessStatusCode) throw new Exception(response.ToString());
 			var dorraRioResponse = new DorraRioHttpResponse();

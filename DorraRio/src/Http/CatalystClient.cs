@@ -18,7 +18,7 @@ namespace DorraRio.Http
         /// <summary>
         /// The underlying http client.
         /// </summary>
-        private readonly HttpClient objectClient;
+        private readonly HttpClient httpClient;
         
         /// <summary>
         /// This is a default delegate factory, used to create a default http message handler
@@ -42,7 +42,7 @@ namespace DorraRio.Http
                 handler.InnerHandler = pipeline;
                 pipeline = handler;
             }
-            this.objectClient = new HttpClient(pipeline);
+            this.httpClient = new HttpClient(pipeline);
             this._appName = appName;
         }
 
@@ -56,7 +56,7 @@ namespace DorraRio.Http
         {
             // HttpClient returns non-success status codes as a response rather than an exception.
             // The caller must check the status and dispose the response.
-            return await this.objectClient.PutAsync(uploadUri, content);
+            return await this.httpClient.PutAsync(uploadUri, content);
         }
 
         /// <summary>
@@ -67,11 +67,11 @@ namespace DorraRio.Http
         {
             get
             {
-                return this.objectClient.Timeout;
+                return this.httpClient.Timeout;
             }
             set
             {
-                this.objectClient.Timeout = value;
+                this.httpClient.Timeout = value;
             }
         }
 
@@ -106,7 +106,7 @@ namespace DorraRio.Http
         {
             if (disposing)
             {
-                this.objectClient.Dispose();
+                this.httpClient.Dispose();
             }
         }
 
@@ -191,7 +191,7 @@ namespace DorraRio.Http
         /// <param name="entry">Product information</param>
         private void AddUserAgent(ProductInfoHeaderValue entry)
         {
-            var agents = this.objectClient.DefaultRequestHeaders.UserAgent;
+            var agents = this.httpClient.DefaultRequestHeaders.UserAgent;
             // Product names compare ignoring case, so once "App/1.0" is present a later "app/2.0"
             // is dropped and the first version stays.
             if (!agents.Any(hv => hv.Product.Name.Equals(entry.Product.Name, StringComparison.OrdinalIgnoreCase)))
@@ -214,7 +214,7 @@ namespace DorraRio.Http
                 // throws and is logged below.
                 if (!string.IsNullOrEmpty(value))
                 {
-                    this.objectClient.DefaultRequestHeaders.Add(name, value);
+                    this.httpClient.DefaultRequestHeaders.Add(name, value);
                 }
                 else
                 {
