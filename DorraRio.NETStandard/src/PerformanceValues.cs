@@ -35,12 +35,12 @@ namespace DorraRio.NETStandard
 
         private void calculateMemory(){
             try{
-                var Mos = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-                using (var Moc = new ManagementObjectSearcher(Mos))
-                using (var query = Moc.Get())
+                var wmiQuery = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
+                using (var searcher = new ManagementObjectSearcher(wmiQuery))
+                using (var collection = searcher.Get())
                 {
                     // If several rows come back, the last one that parses wins.
-                    foreach (ManagementObject mo in query){
+                    foreach (ManagementObject mo in collection){
                         int value;
                         //TotalMemory
                         if (Int32.TryParse(Convert.ToString(mo["TotalVisibleMemorySize"]), out value)){
