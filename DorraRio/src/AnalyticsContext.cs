@@ -153,13 +153,11 @@ namespace DorraRio
                     // keep incrementing.
                     eventCountFromBackend = new Dictionary<string, int>(SessionEventsController.eventCountMap);
                     SessionEventsController.showNPSDialog = npsController.EvaluateNPSSnapshot(npsRules, eventCountResponse);
-                    int eventCount = 1;
                     // Only names already in the map are incremented; a name absent from it stays
                     // absent. For example, a stored count of 4 becomes 5.
                     if (SessionEventsController.eventCountMap.TryGetValue(EventValue.SessionStart, out int existingEventCount))
                     {
-                        eventCount = existingEventCount + 1;
-                        SessionEventsController.eventCountMap[EventValue.SessionStart] = eventCount;
+                        SessionEventsController.eventCountMap[EventValue.SessionStart] = existingEventCount + 1;
                     }
                 }
             }
@@ -168,7 +166,6 @@ namespace DorraRio
             try
             {
                 SessionStartEvent sessionStart = new SessionStartEvent(deviceEventTracker.SystemInformation);
-                string networkStatus = deviceEventTracker.SystemInformation.IsNetworkConnected ? EventValue.NetworkOnName : EventValue.NetworkOffName;
                 DeviceInfoEvent deviceEvent = new DeviceInfoEvent(deviceEventTracker.SystemInformation);
                 ConnectivityEvent networkEvent = new ConnectivityEvent(deviceEventTracker.SystemInformation);
                 BatteryEvent batteryEvent = new BatteryEvent(deviceEventTracker.SystemInformation);
@@ -213,11 +210,9 @@ namespace DorraRio
 
                 if (userId != null && deviceEventTracker.AutoTrackingOptions.ShouldTrackNPS)
                 {
-                    int eventCount = 1;
                     if (SessionEventsController.eventCountMap.TryGetValue(EventValue.SessionStop, out int existingEventCount))
                     {
-                        eventCount = existingEventCount + 1;
-                        SessionEventsController.eventCountMap[EventValue.SessionStop] = eventCount;
+                        SessionEventsController.eventCountMap[EventValue.SessionStop] = existingEventCount + 1;
                     }
                 }
             }
@@ -259,11 +254,9 @@ namespace DorraRio
                 });
                 if (userId != null && deviceEventTracker.AutoTrackingOptions.ShouldTrackNPS)
                 {
-                    int eventCount = 1;
                     if (SessionEventsController.eventCountMap.TryGetValue(EventValue.LocationEvent, out int existingEventCount))
                     {
-                        eventCount = existingEventCount + 1;
-                        SessionEventsController.eventCountMap[EventValue.LocationEvent] = eventCount;
+                        SessionEventsController.eventCountMap[EventValue.LocationEvent] = existingEventCount + 1;
                     }
                 }
             }   
@@ -315,8 +308,7 @@ namespace DorraRio
         {
             if (!await Reachable.IsInternetAvailableAsync())
                 return false;
-            bool result = await SyncAnalyticsData();
-            return result;
+            return await SyncAnalyticsData();
         }
 
         public async Task LogSessionStart(List<IEvent> platformEvents = null)
@@ -359,11 +351,9 @@ namespace DorraRio
 
             if (userId != null && deviceEventTracker.AutoTrackingOptions.ShouldTrackNPS)
             {
-                int eventCount = 1;
                 if (SessionEventsController.eventCountMap.TryGetValue(EventValue.SessionStop, out int existingEventCount))
                 {
-                    eventCount = existingEventCount + 1;
-                    SessionEventsController.eventCountMap[EventValue.SessionStop] = eventCount;
+                    SessionEventsController.eventCountMap[EventValue.SessionStop] = existingEventCount + 1;
                 }
             }
 
@@ -415,11 +405,9 @@ namespace DorraRio
 
             if (userId != null && deviceEventTracker.AutoTrackingOptions.ShouldTrackNPS)
             {
-                int eventCount = 1;
                 if (SessionEventsController.eventCountMap.TryGetValue(analyticsEvent.EventName, out int existingEventCount))
                 {
-                    eventCount = existingEventCount + 1;
-                    SessionEventsController.eventCountMap[analyticsEvent.EventName] = eventCount;
+                    SessionEventsController.eventCountMap[analyticsEvent.EventName] = existingEventCount + 1;
                 }
                 else if(analyticsEvent.EventName == "USER_RESPONSE" ||
                                         analyticsEvent.EventName == "NPS_DIALOG_DISPLAY" ||

@@ -154,8 +154,7 @@ namespace DorraRio
 			Logger.Instance.Log("HTTP Response Message : " + response.ToString(), TraceEventType.Information);
 			// Any non-success status throws with the response text, so callers must catch.
 			if (!response.IsSuccessStatusCode) throw new Exception(response.ToString());
-			var dorraRioResponse = new DorraRioHttpResponse();
-			return await dorraRioResponse.Initialize(response);
+			return await new DorraRioHttpResponse().Initialize(response);
 		}
 	}
 }

@@ -69,8 +69,7 @@ namespace DorraRio
 			// Rejected credentials surface as UnauthorizedAccessException, distinct from the plain
 			// Exception thrown for data requests.
 			if (!response.IsSuccessStatusCode) throw new UnauthorizedAccessException(response.ToString());
-			var dorraRioResponse = new DorraRioHttpResponse();
-			var responseContent = await dorraRioResponse.Initialize(response);
+			var responseContent = await new DorraRioHttpResponse().Initialize(response);
 			JObject json = JObject.Parse(responseContent.Content);
 			JToken accessToken = json["access_token"];
 			// If the response has no access_token, the header becomes "Bearer " with nothing after it.
@@ -194,8 +193,7 @@ namespace DorraRio
 			using var response = await httpClient.SendAsync(request, cancellationToken);
 			// Any non-success status throws with the response text, so callers must catch.
 			if (!response.IsSuccessStatusCode) throw new Exception(response.ToString());
-			var dorraRioResponse = new DorraRioHttpResponse();
-			return await dorraRioResponse.Initialize(response);
+			return await new DorraRioHttpResponse().Initialize(response);
 		}
 	}
 }

@@ -56,8 +56,7 @@ namespace DorraRio
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
 			var value = serializer.Deserialize<long>(reader);
-			var retValue = DateTimeOffset.FromUnixTimeMilliseconds(value);
-			return retValue;
+			return DateTimeOffset.FromUnixTimeMilliseconds(value);
 		}
 
 		public override bool CanRead => true;

@@ -58,8 +58,7 @@ namespace DorraRio
 
 		public string FilePath()
 		{
-			string filePath = Path.Combine(GetAnalyticsDataFolder(), GetFileName());
-			return filePath;
+			return Path.Combine(GetAnalyticsDataFolder(), GetFileName());
 		}
 
 		private string GetFileName()
@@ -175,8 +174,7 @@ namespace DorraRio
 
 		public Stream CreateFile(string sAbsolutePath)
 		{
-			var fs = new FileStream(sAbsolutePath, FileMode.Append);
-			return fs;
+			return new FileStream(sAbsolutePath, FileMode.Append);
 		}
 
 		public string getHashedFilePath(string deviceId)

@@ -159,8 +159,7 @@ namespace DorraRio
                 {
                     urlPath = "configuration/nps";
                 }
-                string path = string.Format(urlPath);
-                using (var response = await this.HttpClient.CreateRequest(HttpMethod.Get, path).SendAsync(cancellationToken, true).ConfigureAwait(false))
+                using (var response = await this.HttpClient.CreateRequest(HttpMethod.Get, urlPath).SendAsync(cancellationToken, true).ConfigureAwait(false))
                 {
                     string responseStr = response.Content;
                     Logger.Instance.Log("After Receiving Response", System.Diagnostics.TraceEventType.Information);

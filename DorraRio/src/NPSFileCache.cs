@@ -52,8 +52,7 @@ namespace DorraRio
         {
             // Combine discards earlier parts when a later one is absolute. Since the upload path
             // is absolute, the result is upload directory plus file name.
-            var filepath = Path.Combine(this.GetAnalyticsDataFolder(), this.GetUploadDirectoryPath(), this.GetFileName());
-            return filepath;
+            return Path.Combine(this.GetAnalyticsDataFolder(), this.GetUploadDirectoryPath(), this.GetFileName());
         }
 
         private string GetFileName()
@@ -157,8 +156,7 @@ namespace DorraRio
 
         public Stream CreateFile(string sAbsolutePath)
         {
-            FileStream fileStream = new FileStream(sAbsolutePath, FileMode.Append);
-            return fileStream;
+            return new FileStream(sAbsolutePath, FileMode.Append);
         }
 
         /// <summary>
@@ -177,15 +175,11 @@ namespace DorraRio
 
         public string getHashedFilePath(string deviceId)
         {
-            string path;
-            string sourcePath = FilePath();
-            var createTime = File.GetCreationTime(sourcePath);
             // Seeded with the local time, so repeated calls give different names.
             var data = string.Format("{0}-{1}", deviceId, DateTime.Now.ToString());
             var fileName = string.Format("{0}.txt", NameHash.CreateMD5(data));
             Logger.Instance.Log($"fileName {fileName}", System.Diagnostics.TraceEventType.Information);
-            path = Path.Combine(this.GetAnalyticsDataFolder(), fileName);
-            return path;
+            return Path.Combine(this.GetAnalyticsDataFolder(), fileName);
         }
 
 

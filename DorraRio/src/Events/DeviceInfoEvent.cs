@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using Newtonsoft.Json.Linq;
 using DorraRio.Constants;
 using DorraRio.Interface;
 
@@ -26,10 +24,10 @@ namespace DorraRio.Events
             foreach (var kv in systemInfo.DorraRioDeviceInfoPropertySet)
             {
                 // Keys already present win, so the two versions above cannot be overwritten and a
-                // repeated key in the set is skipped. The cast adds the pair as it stands.
+                // repeated key in the set is skipped.
                 if (!AdditionalProperties.ContainsKey(kv.Key))
                 {
-                    ((ICollection<KeyValuePair<string, JToken>>)AdditionalProperties).Add(kv);
+                    AdditionalProperties.Add(kv);
                 }
             }
             
