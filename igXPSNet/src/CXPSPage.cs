@@ -187,13 +187,13 @@ namespace igXPSNet
 						// With a 90-degree orientation the page's height runs across the device,
 						// so each device axis divides by the other page axis. Example: a 600x800
 						// page into 400x300 gives factorX 0.5 and factorY 0.5.
-						factorX = (double)devWidth / height;
-						factorY = (double)devHeight / width;
+						factorX = devWidth / height;
+						factorY = devHeight / width;
 					}
 					else
 					{
-						factorX = (double)devWidth / width;
-						factorY = (double)devHeight / height;
+						factorX = devWidth / width;
+						factorY = devHeight / height;
 					}
 					// Order matters: orientation scale and rotation act in page units about the
 					// page centre before the device scale; moving them after it would put the
@@ -205,7 +205,7 @@ namespace igXPSNet
 					// by winHeight (less devY) puts its top back at the top of the window.
 					// Example: winHeight 600 and devY 0 move y = 0 to y = 600 and y = -600 to y =
 					// 0.
-					tg.Children.Add(new TranslateTransform((double)devX, -devY + winHeight));
+					tg.Children.Add(new TranslateTransform(devX, -devY + winHeight));
 
 					drawVisual.Transform = tg;
 
@@ -227,7 +227,7 @@ namespace igXPSNet
 					System.Windows.Int32Rect rect = new System.Windows.Int32Rect(0, 0, winWidth, winHeight);
 					// The caller owns buffer; inBufferSize must be at least strideWidth *
 					// winHeight, or CopyPixels throws.
-					renderTargetBitmap.CopyPixels(rect, buffer, (int)inBufferSize, strideWidth);
+					renderTargetBitmap.CopyPixels(rect, buffer, inBufferSize, strideWidth);
 				}
 				catch (System.Exception ex)
 				{

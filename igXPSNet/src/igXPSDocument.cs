@@ -595,7 +595,7 @@ namespace igXPSNet
                                     // The page is wrapped in a ContainerVisual before it is passed to
                                     // the collator, in the same way as the other writers here.
                                     containerVisual.Children.Add(doc);
-                                    source = containerVisual as Visual;
+                                    source = containerVisual;
 
                                     pageTicket.PageMediaSize = new PageMediaSize(doc.Width, doc.Height);
                                     j++;
