@@ -132,7 +132,7 @@ namespace igXPSNet
 					}
 
 					bool isOrientationSwaped = false;
-					RotateTransform radd = new RotateTransform();
+					RotateTransform rotate = new RotateTransform();
 					ScaleTransform scale = new ScaleTransform(1, 1, width / 2, height / 2);
 					switch ((enumOrientation)orient)
 					{
@@ -140,40 +140,40 @@ namespace igXPSNet
 							scale.ScaleX = -1;
 							break;
 						case enumOrientation.BottomRight:
-							radd.Angle = 180;
-							radd.CenterX = width / 2;
-							radd.CenterY = height / 2;
+							rotate.Angle = 180;
+							rotate.CenterX = width / 2;
+							rotate.CenterY = height / 2;
 							break;
 						case enumOrientation.BottomLeft:
 							scale.ScaleY = -1;
 							break;
 						case enumOrientation.LeftTop:
-							radd.Angle = -90;
-							radd.CenterX = width / 2;
+							rotate.Angle = -90;
+							rotate.CenterX = width / 2;
 							// Both centres use width / 2 on purpose: turning -90 degrees about
 							// (w/2, w/2) keeps the turned page at x >= 0 and y >= 0, and the
 							// 90-degree cases below do the same with (h/2, h/2).
-							radd.CenterY = width / 2;
+							rotate.CenterY = width / 2;
 							scale.ScaleY = -1;
 							isOrientationSwaped = true;
 							break;
 						case enumOrientation.RightTop:
-							radd.Angle = 90;
-							radd.CenterX = height / 2;
-							radd.CenterY = height / 2;
+							rotate.Angle = 90;
+							rotate.CenterX = height / 2;
+							rotate.CenterY = height / 2;
 							isOrientationSwaped = true;
 							break;
 						case enumOrientation.RightBottom:
-							radd.Angle = 90;
-							radd.CenterX = height / 2;
-							radd.CenterY = height / 2;
+							rotate.Angle = 90;
+							rotate.CenterX = height / 2;
+							rotate.CenterY = height / 2;
 							scale.ScaleY = -1;
 							isOrientationSwaped = true;
 							break;
 						case enumOrientation.LeftBottom:
-							radd.Angle = -90;
-							radd.CenterX = width / 2;
-							radd.CenterY = width / 2;
+							rotate.Angle = -90;
+							rotate.CenterX = width / 2;
+							rotate.CenterY = width / 2;
 							isOrientationSwaped = true;
 							break;
 						case enumOrientation.TopLeft:
@@ -199,7 +199,7 @@ namespace igXPSNet
 					// page centre before the device scale; moving them after it would put the
 					// centres in the wrong place.
 					tg.Children.Add(scale);
-					tg.Children.Add(radd);
+					tg.Children.Add(rotate);
 					tg.Children.Add(new ScaleTransform(factorX, -factorY));
 					// Rendering runs bottom-up: the page is y-flipped by -factorY, so this shift
 					// by winHeight (less devY) puts its top back at the top of the window.
