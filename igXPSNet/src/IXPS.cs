@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace igXPSNet
 {
-	[Guid("219C3F58-5633-4D91-95BF-8046C76ECCC2")]
+	[Guid(XPSGUIDs.IXPSDocumentGUID)]
 	public interface IXPSDocument
 	{
 		void LoadDocumentFromBuffer(IntPtr buffer, int bufferSize);
@@ -37,7 +37,7 @@ namespace igXPSNet
 
 	}
 
-	[Guid("F38F562F-84B3-44F8-BABE-B293AA670023")]
+	[Guid(XPSGUIDs.IXPSMetadataGUID)]
 	public interface IXPSMetadata
 	{
 		string Category { get; set; }
@@ -73,7 +73,7 @@ namespace igXPSNet
 		string Version { get; set; }
 	}
 
-	[Guid("E5B17B2C-0FF6-4D9E-A42F-F8253ECAF230")]
+	[Guid(XPSGUIDs.IXPSPageGUID)]
 	public interface IXPSPage
 	{
 		void Detach();
