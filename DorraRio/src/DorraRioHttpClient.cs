@@ -128,7 +128,7 @@ namespace DorraRio
 		{
 			uploadData = null;
 			jsonContent = null;
-			this.uri = uri ?? new Uri(new Uri("https://api-insights.example/"), relativePath);
+			this.uri = uri ?? new Uri(new Uri(LegacyEndPoints.SERVICE_BASE_URL), relativePath);
 			method = httpMethod;
 			return this;
 		}

@@ -406,7 +406,7 @@ namespace DorraRio
         /// </summary>
         /// <param name="errorCode">Error code.</param>
         public InvalidServiceOperationException(string errorCode)
-            : this(errorCode, "Unknown error")
+            : this(errorCode, Resources.ErrorMessageUnknown)
         {
         }
 
@@ -426,7 +426,7 @@ namespace DorraRio
         /// <param name="errorCode">Error code.</param>
         /// <param name="innerException">Inner exception.</param>
         public InvalidServiceOperationException(string errorCode, Exception innerException)
-            : this(errorCode, "Unknown error", innerException)
+            : this(errorCode, Resources.ErrorMessageUnknown, innerException)
         {
         }
 
@@ -479,7 +479,7 @@ namespace DorraRio
                 : null;
 
             var message = responseContent;
-            var errorCode = "UNKNOWN";
+            var errorCode = ResponseErrorCode.Unknown;
             var data = new System.Collections.Generic.Dictionary<string, object>();
 
             // Try parsing a JSON response first

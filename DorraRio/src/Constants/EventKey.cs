@@ -6,8 +6,7 @@ namespace DorraRio.Constants
     public static class EventKey
     {
         /// <summary>
-        /// Same text as the literal keys in DeviceInfoEvent. Changing one without the other splits
-        /// the property into two keys.
+        /// Keys of the two versions that DeviceInfoEvent carries.
         /// </summary>
         public const string INSIGHTS_SDK_VERSION = "INSIGHTS_SDK_VERSION";
         public const string INTEGRATED_CLIENT_VERSION = "INTEGRATED_CLIENT_VERSION";

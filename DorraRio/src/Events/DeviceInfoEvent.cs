@@ -16,10 +16,8 @@ namespace DorraRio.Events
         {
             EventName = EventValue.DeviceEvent;
             GroupName = EventValue.DeviceGroup;
-			// These literal keys match EventKey.INSIGHTS_SDK_VERSION and
-			// INTEGRATED_CLIENT_VERSION.
-			AdditionalProperties.Add("INSIGHTS_SDK_VERSION", systemInfo.InsightsSdkVersion);
-            AdditionalProperties.Add("INTEGRATED_CLIENT_VERSION", systemInfo.IntegratedClientVersion);
+			AdditionalProperties.Add(EventKey.INSIGHTS_SDK_VERSION, systemInfo.InsightsSdkVersion);
+            AdditionalProperties.Add(EventKey.INTEGRATED_CLIENT_VERSION, systemInfo.IntegratedClientVersion);
 
             foreach (var kv in systemInfo.DorraRioDeviceInfoPropertySet)
             {
