@@ -521,7 +521,7 @@ namespace DorraRio
                 // Order matters: the stop event must be written while the session id is still set,
                 // and the id is cleared before the sync so later events open a new session.
                 await RecordSessionEndEvent();
-                StopIdelTimer();
+                StopIdleTimer();
                 SessionEventsController.SessionId = null;
                 await SyncAnalyticsData();
             }
@@ -554,7 +554,7 @@ namespace DorraRio
         {
             Logger.Instance.Log("Idle timer fired",TraceEventType.Information);
             await RecordSessionEndEvent();
-            StopIdelTimer(); 
+            StopIdleTimer(); 
             SessionEventsController.SessionId = null;
             await SyncAnalyticsData();
         }
@@ -591,7 +591,7 @@ namespace DorraRio
             }
         }
 
-        private void StopIdelTimer()
+        private void StopIdleTimer()
         {
             if (_idleTimer != null)
             {
