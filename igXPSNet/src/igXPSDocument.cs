@@ -433,9 +433,9 @@ namespace igXPSNet
             {
                 // Closes and unregisters whatever was registered under this URI so that a failed
                 // load leaves nothing in PackageStore.
-                System.IO.Packaging.Package newsDocPack = PackageStore.GetPackage(packLocation);
-                if (newsDocPack != null)
-                    newsDocPack.Close();
+                System.IO.Packaging.Package newDocPackage = PackageStore.GetPackage(packLocation);
+                if (newDocPackage != null)
+                    newDocPackage.Close();
                 PackageStore.RemovePackage(packLocation);
                 // The new document may already have replaced the old one; it goes with its package.
                 if (m_xpsDocument != null && m_xpsDocument.Uri == packLocation)
