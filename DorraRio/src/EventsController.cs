@@ -140,8 +140,6 @@ namespace DorraRio
 			return sucess;
 		}
 
-		#region POC
-
 		/// <summary>
 		/// The string is written raw, with no stamping and no newline, so the caller must supply
 		/// line breaks.
@@ -154,8 +152,6 @@ namespace DorraRio
 				OnEventRecorded?.Invoke(this, new EventArgs());
 			}
 		}
-
-		#endregion POC
 
 		#region Properties
 		public string SessionId { get; set; }
