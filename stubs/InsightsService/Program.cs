@@ -113,10 +113,13 @@ app.MapPut("/uploads/{id}", async (string id, HttpRequest request) =>
     if (!uploads.TryRemove(id, out var fileName))
         return Results.NotFound();
     Directory.CreateDirectory(FromRoot("UploadsFolder"));
-    using (var file = File.Create(Path.Combine(FromRoot("UploadsFolder"), fileName)))
+    // The file is written beside the folder and moved in whole, so a reader never meets half of it.
+    var partFile = FromRoot("UploadsFolder") + "." + id + ".part";
+    using (var file = File.Create(partFile))
     {
         await request.Body.CopyToAsync(file);
     }
+    File.Move(partFile, Path.Combine(FromRoot("UploadsFolder"), fileName), true);
     return Results.Ok();
 });
 

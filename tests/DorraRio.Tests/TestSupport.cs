@@ -47,14 +47,23 @@ namespace DorraRio.Tests
         protected static T WaitFor<T>(Func<T> read, Func<T, bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(20);
-            T value = read();
-            while (!done(value) && DateTime.UtcNow < until)
+            while (true)
             {
+                try
+                {
+                    T value = read();
+                    if (done(value) || DateTime.UtcNow >= until)
+                    {
+                        Assert.True(done(value), "timed out waiting for the SDK");
+                        return value;
+                    }
+                }
+                // A file that the SDK is still creating or moving is read again on the next pass.
+                catch (IOException) when (DateTime.UtcNow < until)
+                {
+                }
                 Thread.Sleep(50);
-                value = read();
             }
-            Assert.True(done(value), "timed out waiting for the SDK");
-            return value;
         }
 
         protected static List<string> EventNames(IEnumerable<JObject> lines) => lines.Select(line => (string)line["event"]).ToList();
